@@ -4,7 +4,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using RescueSmoke;
 using UnityEngine;
 
 namespace RescueSmoke.Example

@@ -154,16 +154,17 @@ namespace RescueSmoke.Tests
                 SmokeVolume plume = scene.Light(scene.Module);
                 FlightScene.Run(0.1f);
 
-                scene.Part.transform.position += new Vector3(10f, 0f, 0f);
+                // Past 1.5 m the base snaps to the part's foot at once.
+                scene.Part.transform.position += new Vector3(1.6f, 0f, 0f);
                 FlightScene.Run(FlightScene.FrameSeconds);
 
                 Assert.True(plume.IsFollowing);
-                Assert.Equal(10f, FlightScene.Property(plume, "_BasePos").x, 4);
+                Assert.Equal(1.6f, FlightScene.Property(plume, "_BasePos").x, 4);
             }
         }
 
         [Fact]
-        public void FollowEasesSmallMovesSnapsLargeOnesAndStopsWhenThePartIsGone()
+        public void FollowEasesSmallMovesAndStopsWhenThePartIsGone()
         {
             using (FlightScene scene = new FlightScene())
             {
@@ -176,11 +177,6 @@ namespace RescueSmoke.Tests
                 Assert.Equal(1.4 * (1.0 - Math.Exp(-FlightScene.FrameSeconds / 0.12)), FlightScene.Property(plume, "_BasePos").x, 3);
                 FlightScene.Run(1.5f);
                 Assert.Equal(1.4f, FlightScene.Property(plume, "_BasePos").x, 2);
-
-                // 1.6 m snaps at once.
-                scene.Part.transform.position += new Vector3(1.6f, 0f, 0f);
-                FlightScene.Run(FlightScene.FrameSeconds);
-                Assert.Equal(3f, FlightScene.Property(plume, "_BasePos").x, 4);
 
                 // A follow target that is gone leaves the plume burning where it stands.
                 GameObject target = scene.Make("target");

@@ -63,7 +63,6 @@ public class Persistent : Attribute
 [AttributeUsage(AttributeTargets.Field)]
 public class KSPField : Attribute
 {
-    public bool isPersistant;
 }
 
 [AttributeUsage(AttributeTargets.Method)]

@@ -18,8 +18,7 @@ namespace UnityEngine
     public enum DepthTextureMode
     {
         None = 0,
-        Depth = 1,
-        DepthNormals = 2
+        Depth = 1
     }
 
     public sealed class Camera : Behaviour
@@ -224,7 +223,6 @@ namespace UnityEngine.Rendering
 
     public enum ShadowCastingMode
     {
-        Off = 0,
-        On = 1
+        Off = 0
     }
 }
