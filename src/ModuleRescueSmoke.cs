@@ -13,7 +13,7 @@ namespace RescueSmoke
         [KSPField]
         public float footOffset = 0.9f;
 
-        private RescueSmokeConfig _config = new RescueSmokeConfig();
+        private readonly RescueSmokeConfig _config = new RescueSmokeConfig();
         private SmokeVolume _smoke;
 
         public override void OnLoad(ConfigNode node)
