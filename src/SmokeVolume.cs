@@ -874,7 +874,7 @@ namespace RescueSmoke
             // Config 64 steps with 5 clients gives 32 steps and 4 octaves.
             if (clients >= 7)
             {
-                steps = 24;
+                steps = Mathf.Min(steps, 24);
                 octaves = 3;
             }
             else if (clients >= 4)

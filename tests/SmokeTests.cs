@@ -320,6 +320,10 @@ namespace RescueSmoke.Tests
                 Assert.Equal(new float[] { 40f, 4f }, StepsAndOctaves(plumes[1]));
                 Assert.Equal(new float[] { 32f, 4f }, StepsAndOctaves(plumes[3]));
                 Assert.Equal(new float[] { 24f, 3f }, StepsAndOctaves(plumes[6]));
+
+                // Under load a low step count is capped, not raised.
+                SmokeVolume few = scene.Light(scene.AddPart(new Vector3(140f, 2f, 0f), FlightScene.Node("steps", 16)));
+                Assert.Equal(new float[] { 16f, 3f }, StepsAndOctaves(few));
             }
         }
 
