@@ -75,10 +75,6 @@ namespace RescueSmoke
         // smoke color while the rim stays near the base palette with only a mild
         // whitening.
         private const float DeepColorScale = 0.82f;
-        /// <summary>
-        /// Also the fallback for bottomWidth and the green channel in Init, so changing it changes
-        /// those defaults.
-        /// </summary>
         private const float RimColorWhiten = 0.35f;
 
         // Shader property names.
@@ -264,7 +260,7 @@ namespace RescueSmoke
             // becomes 9 m, 100 becomes 40 m.
             float topWidth = Mathf.Clamp(Sanitize(config.topWidth, 9f), 0.5f, 40f);
             // Bottom width is capped at top width, so the cone only widens upward.
-            float bottomWidth = Mathf.Clamp(Sanitize(config.bottomWidth, RimColorWhiten), 0.2f, topWidth);
+            float bottomWidth = Mathf.Clamp(Sanitize(config.bottomWidth, 0.35f), 0.2f, topWidth);
             float height = Mathf.Clamp(Sanitize(config.height, 30f), 4f, 120f);
             float fadeOutSeconds = Mathf.Clamp(Sanitize(config.fadeOut, DefaultFadeOutSeconds), 3f, 60f);
             // SanitizeScale keeps zero, so a configured 0° lean disables tilt.
@@ -273,7 +269,7 @@ namespace RescueSmoke
             // Non-finite channels fall back, others clamp to 0..1; defaults give (1, 0.35, 0).
             _baseColor = new Color(
                 SanitizeColor(config.r, 1f),
-                SanitizeColor(config.g, RimColorWhiten),
+                SanitizeColor(config.g, 0.35f),
                 SanitizeColor(config.b, 0f),
                 1f);
 
@@ -283,7 +279,7 @@ namespace RescueSmoke
             _shutdownElapsed = 0f;
             _shutdownDuration = fadeOutSeconds;
             _initialized = true;
-            _basePos = new Vector3(worldPos.x, worldPos.y, worldPos.z);
+            _basePos = worldPos;
             // Up comes from the main body at the spawn point, not from the part's orientation.
             _up = ResolveUp(worldPos);
             _leanAxis = _up;
@@ -323,7 +319,7 @@ namespace RescueSmoke
             _nearFade = NearFadeMeters;
 
             // World volume covering the box.
-            float coverRadius = Mathf.Max(height * 0.5f, side * 0.5f) + 2f;
+            float coverRadius = Mathf.Max(height * 0.5f, side * 0.5f) + CoverMargin;
 
             transform.position = _center;
             transform.rotation = Quaternion.FromToRotation(Vector3.up, _leanAxis);
@@ -619,8 +615,8 @@ namespace RescueSmoke
 
             // Cover what the shader's cone march can touch, and the camera itself so
             // marching can begin while flying through the plume.
-            float coverRadius = Mathf.Max(_height * 0.5f + 2f, _boxSize.x * 0.5f + 2f);
-            coverRadius = Mathf.Max(coverRadius, Vector3.Distance(camPos, _center) + 2f);
+            float coverRadius = Mathf.Max(_height * 0.5f + CoverMargin, _boxSize.x * 0.5f + CoverMargin);
+            coverRadius = Mathf.Max(coverRadius, Vector3.Distance(camPos, _center) + CoverMargin);
             // The radius tracks camera distance, so the 0.05 m threshold limits transform writes
             // as the camera moves.
             if (coneChanged || Mathf.Abs(coverRadius - _coverRadius) > 0.05f)
@@ -656,7 +652,7 @@ namespace RescueSmoke
             CelestialBody body = FlightGlobals.currentMainBody;
             if (body != null)
             {
-                Vector3d axis = FlightGlobals.getUpAxis(body, (Vector3d)worldPos);
+                Vector3d axis = FlightGlobals.getUpAxis(body, worldPos);
                 if (axis.sqrMagnitude > 1e-8)
                 {
                     return ((Vector3)axis).normalized;
@@ -741,8 +737,8 @@ namespace RescueSmoke
             _material.SetVector(UpProperty, new Vector4(_leanAxis.x, _leanAxis.y, _leanAxis.z, 0f));
             _material.SetVector(BoxSizeProperty, new Vector4(_boxSize.x, _boxSize.y, _boxSize.z, 0f));
             _material.SetVector(CenterProperty, new Vector4(_center.x, _center.y, _center.z, 0f));
-            _material.SetFloat(StepsProperty, (float)_steps);
-            _material.SetFloat(OctavesProperty, (float)_octaves);
+            _material.SetFloat(StepsProperty, _steps);
+            _material.SetFloat(OctavesProperty, _octaves);
             _material.SetFloat(NoiseScaleProperty, NoiseScale);
             _material.SetFloat(WarpMetersProperty, WarpMeters);
             _material.SetFloat(FlowSpeedProperty, FlowSpeed);
