@@ -304,9 +304,9 @@ namespace RescueSmoke
 
                 Vector3d zenith = body.GetSurfaceNVector(lat, lon).normalized;
                 Vector3d center = body.GetWorldSurfacePosition(lat, lon, alt);
-                Vector3d northAxis = (body.GetWorldSurfacePosition(
-                    lat, lon + 0.0001, alt) - center).normalized;
                 Vector3d eastAxis = (body.GetWorldSurfacePosition(
+                    lat, lon + 0.0001, alt) - center).normalized;
+                Vector3d northAxis = (body.GetWorldSurfacePosition(
                     lat + 0.0001, lon, alt) - center).normalized;
                 // Rejects any axis that is non-finite or has zero length before the wind is
                 // projected onto it.
@@ -317,8 +317,8 @@ namespace RescueSmoke
                     east,
                     north,
                     up,
-                    new WindMath.Vec3(northAxis.x, northAxis.y, northAxis.z),
                     new WindMath.Vec3(eastAxis.x, eastAxis.y, eastAxis.z),
+                    new WindMath.Vec3(northAxis.x, northAxis.y, northAxis.z),
                     new WindMath.Vec3(zenith.x, zenith.y, zenith.z));
                 // Uses the sum of absolute components as the zero test, with the same 0.0001
                 // threshold as the other samplers.
@@ -445,28 +445,28 @@ namespace RescueSmoke
             }
             if (_nfVortexRoot == null) return false;
 
-            Vector3 bodyCenter = (Vector3)body.position;
+            Vector3 bodyCenter = body.position;
             Vector3 radiusOut = (worldPos - bodyCenter).normalized;
-            Vector3 toVertex = _nfVortexRoot.transform.position - worldPos;
+            Vector3 toVortex = _nfVortexRoot.transform.position - worldPos;
             // Removes the radial component so that distance and direction are measured
             // horizontally, which ignores altitude difference.
-            toVertex -= radiusOut * Vector3.Dot(toVertex, radiusOut);
+            toVortex -= radiusOut * Vector3.Dot(toVortex, radiusOut);
 
-            float dist = toVertex.magnitude;
+            float dist = toVortex.magnitude;
             // Vortex wind applies only between 1 m and 8 km horizontally from the root.
             if (dist < 1f || dist > 8000f) return false;
 
             // Unit vector pointing from the vortex outward toward the sample point.
-            Vector3 toVertexDir = -(toVertex / dist);
+            Vector3 fromVortexDir = -(toVortex / dist);
             // Both vectors are horizontal and perpendicular, so their cross product is the
             // horizontal tangent around the vortex.
-            Vector3 swirl = Vector3.Cross(radiusOut, toVertexDir);
+            Vector3 swirl = Vector3.Cross(radiusOut, fromVortexDir);
             if (swirl.sqrMagnitude < 1e-4f) return false;
             swirl = swirl.normalized;
 
             // Blends tangent and outward direction. atan(0.55/0.75) tilts the wind about 36°
             // outward from pure circulation.
-            Vector3 tangent = (swirl * 0.75f + toVertexDir * 0.55f).normalized;
+            Vector3 tangent = (swirl * 0.75f + fromVortexDir * 0.55f).normalized;
             // Full windNow is reached at proximity 0.667 or above, and the result is capped at 90.
             // For example, windNow 40 with prox 0.4 gives 40 × 0.6 = 24 m/s.
             float tangentialWind = Mathf.Clamp(windNow * Mathf.Clamp01(prox * 1.5f), 0f, 90f);
@@ -542,7 +542,7 @@ namespace RescueSmoke
                 if (type == null) return;
 
                 _keystoneWind = type.GetMethod(
-                    VefxWindFieldName,
+                    "Wind",
                     BindingFlags.Public | BindingFlags.Static,
                     null,
                     new Type[] { typeof(CelestialBody), typeof(Vector3d), typeof(double) },
@@ -630,7 +630,7 @@ namespace RescueSmoke
                 if (type == null) return;
 
                 _nwBridgeWind = type.GetMethod(
-                    VefxWindFieldName,
+                    "Wind",
                     BindingFlags.Public | BindingFlags.Static,
                     null,
                     new Type[] { typeof(Vessel) },
